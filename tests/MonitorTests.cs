@@ -13,8 +13,10 @@ namespace LBP1210StatusMonitor.Tests {
     public sealed class MonitorTests : IDisposable {
         private const string DataFolder = @"C:\ProgramData\LBP1210";
         private static readonly string StatusFile = Path.Combine(DataFolder, "status.ini");
+        private const string JobFile = "spool/Canon LBP-1210/7";
         private readonly string folder = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N"));
         private MonitorForm form;
+        private string answered;
 
         public MonitorTests() {
             Directory.CreateDirectory(folder);
@@ -55,6 +57,19 @@ namespace LBP1210StatusMonitor.Tests {
             File.WriteAllText(file, lines);
         }
 
+        // Answers the next message box with the named button and keeps its text.
+        private void Answer(string button) {
+            Timer timer = new Timer { Interval = 200 };
+            timer.Tick += delegate {
+                Form box = Application.OpenForms.Cast<Form>().FirstOrDefault(open => open.GetType().Name == "MessageBoxForm");
+                if (box == null) return;
+                timer.Dispose();
+                answered = (string)box.GetType().GetProperty("UIAMessage", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(box);
+                box.Controls.OfType<Button>().First(choice => choice.Text == button).PerformClick();
+            };
+            timer.Start();
+        }
+
         [Fact]
         public void LiveStatusShowsStateAndPageAndFallsBackToIdle() {
             Open(true);
@@ -72,6 +87,42 @@ namespace LBP1210StatusMonitor.Tests {
             File.Delete(StatusFile);
             Assert.True(Pump(() => Text("stateLabel") == "Trang thai: San sang"));
             Assert.Equal("Trang: 0", Text("pageLabel"));
+        }
+
+        [Fact]
+        public void SpoolerJobOfTheWatchedPrinterGivesDocumentAndTotal() {
+            Open(true);
+            Write("spool/Other Printer/3", "Document=other.pdf\nTotalPages=9\n");
+            Write(JobFile, "Document=report.pdf\nTotalPages=4\n");
+            Write(StatusFile, "state=printing\npage=3\n");
+            Assert.True(Pump(() => Text("documentLabel") == "Tai lieu: report.pdf", 5000));
+            Assert.True(Pump(() => Text("pageLabel") == "Trang: 3 / 4"));
+            ProgressBar progress = Get<ProgressBar>(form, "progress");
+            Assert.Equal(ProgressBarStyle.Continuous, progress.Style);
+            Assert.Equal(3, progress.Value);
+
+            File.Delete(JobFile);
+            Assert.True(Pump(() => Text("documentLabel") == "Tai lieu: dang cho lenh in", 5000));
+            Assert.True(Pump(() => Text("pageLabel") == "Trang: 3"));
+            Assert.Equal(ProgressBarStyle.Marquee, progress.Style);
+        }
+
+        [Fact]
+        public void CancelAsksThenWritesTheFlagAndDeletesTheJob() {
+            Open(true);
+            Write(JobFile, "Document=report.pdf\nTotalPages=4\n");
+            Assert.True(Pump(() => Text("documentLabel") == "Tai lieu: report.pdf", 5000));
+            Button cancel = Get<Button>(form, "cancelButton");
+
+            Answer("No");
+            cancel.PerformClick();
+            Assert.False(File.Exists(Path.Combine(DataFolder, "cancel.flag")));
+            Assert.True(File.Exists(JobFile));
+
+            Answer("Yes");
+            cancel.PerformClick();
+            Assert.True(File.Exists(Path.Combine(DataFolder, "cancel.flag")));
+            Assert.False(File.Exists(JobFile));
         }
     }
 }
