@@ -97,6 +97,12 @@ namespace LBP1210StatusMonitor.Tests {
             return tones;
         }
 
+        // The icon and text of the newest tray balloon, which Mono shows as a form.
+        private static string Balloon() {
+            Form balloon = Application.OpenForms.Cast<Form>().LastOrDefault(open => open.GetType().Name == "BalloonWindow");
+            return balloon == null ? null : Get<ToolTipIcon>(balloon, "icon") + ": " + Get<string>(balloon, "text");
+        }
+
         // Runs Program.Main; once a monitor runs, look sees it and the tray's exit ends it. Returns whether one ran.
         private static bool RunMain(Action<MonitorForm> look, params string[] args) {
             bool ran = false;
@@ -184,9 +190,11 @@ namespace LBP1210StatusMonitor.Tests {
             Write(StatusFile, "state=paper_jam\n");
             Assert.True(Pump(() => form.Visible));
             Assert.Equal("880,440", Tones(Played()));
+            Assert.Equal("Warning: Ket giay - hay lay giay ket ra", Balloon());
 
             Write(StatusFile, "state=completed\n");
             Stopwatch watch = Stopwatch.StartNew();
+            Assert.True(Pump(() => Balloon() == "Info: Da in xong."));
             Assert.True(Pump(() => !form.Visible, 6000));
             Assert.InRange(watch.ElapsedMilliseconds, 3000, 5000);
             Assert.Equal("660,880,1040", Tones(Played()));
