@@ -34,11 +34,10 @@ namespace LBP1210StatusMonitor.Tests {
             Directory.Delete(folder, true);
         }
 
-        private MonitorForm Open(bool showInitially) {
+        private void Open(bool showInitially) {
             form = new MonitorForm(showInitially);
             form.Show();
             Pump(() => false, 300);
-            return form;
         }
 
         private static T Get<T>(object owner, string field) {
