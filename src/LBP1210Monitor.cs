@@ -273,17 +273,17 @@ namespace LBP1210StatusMonitor {
                 using (ManagementObjectSearcher searcher = new ManagementObjectSearcher("SELECT Name,Document,TotalPages,JobId FROM Win32_PrintJob"))
                 using (ManagementObjectCollection jobs = searcher.Get()) {
                     foreach (ManagementObject job in jobs) {
-                        string name = System.Convert.ToString(job["Name"]);
+                        string name = Convert.ToString(job["Name"]);
                         // The spooler names a job as "printer, jobId", so this prefix picks the
                         // first job on this printer. The method returns on the first match, which
                         // leaves the fields untouched.
                         if (name.StartsWith("Canon LBP-1210,", StringComparison.OrdinalIgnoreCase)) {
-                            documentLabel.Text = "Tai lieu: " + System.Convert.ToString(job["Document"]);
+                            documentLabel.Text = "Tai lieu: " + Convert.ToString(job["Document"]);
                             int pages;
-                            if (int.TryParse(System.Convert.ToString(job["TotalPages"]), out pages)) totalPages = pages;
+                            if (int.TryParse(Convert.ToString(job["TotalPages"]), out pages)) totalPages = pages;
                             // A failed parse sets currentJobId to 0, and cancelling then skips the
                             // spooler call.
-                            int.TryParse(System.Convert.ToString(job["JobId"]), out currentJobId);
+                            int.TryParse(Convert.ToString(job["JobId"]), out currentJobId);
                             return;
                         }
                     }
